@@ -34,7 +34,7 @@ internal sealed class ClipboardOwnerThread : IDisposable
         Application.Run(new ApplicationContext());
     }
 
-    public T Invoke<T>(Func<T> function) => _control!.Invoke(function);
+    public T Invoke<T>(Func<T> function) => (T)_control!.Invoke(function);
 
     public void Post(Action action)
     {

@@ -224,7 +224,7 @@ public sealed class FileTransferEndpoint : IDisposable
         {
             // The share flags let other processes keep writing or deleting; only the size
             // announced in the offer is sent, so growth beyond it is ignored.
-            await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
                 FileShare.Read | FileShare.Write | FileShare.Delete, 65536, FileOptions.SequentialScan | FileOptions.Asynchronous);
             long sent = 0;
             while (sent < size)
