@@ -55,7 +55,7 @@ public class UiIdInputTests
             input.Digits = "123-456-7890";
             Assert.Equal("123 456 789", input.Text);
             input.Text = "12345";
-            Assert.Equal("123 45", input.Digits is "12345" ? input.Text : null);
+            Assert.Equal(("12345", "123 45"), (input.Digits, input.Text));
         });
     }
 
