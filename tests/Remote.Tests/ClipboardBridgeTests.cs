@@ -72,8 +72,7 @@ public class ClipboardBridgeTests
             Clipboard.SetText(text);
             typeof(ClipboardBridge).GetMethod("OnLocalChanged", Private)!.Invoke(bridge, null);
 
-            var chunks = toPartner.Sent.Select(json => JsonSerializer.Deserialize<RemoteCommand>(json,
-                new JsonSerializerOptions(JsonSerializerDefaults.Web))!).ToList();
+            var chunks = toPartner.Sent.Select(json => JsonSerializer.Deserialize<RemoteCommand>(json, Wire.Web)!).ToList();
             Assert.Equal([new string('a', 63) + "😀", new string('b', 63) + "\n", "😀"], chunks.Select(c => c.Text));
             Assert.Equal([0, 1, 2], chunks.Select(c => c.Index));
             Assert.Equal([false, false, true], chunks.Select(c => c.Last));

@@ -15,11 +15,13 @@ internal sealed class Wire : ISyncTransport
     public Action<string>? FileText;
     public Action<byte[]>? FileBinary;
     public readonly ConcurrentQueue<string> Sent = new();
+    /// <summary>The web JSON the control channel carries.</summary>
+    public static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
 
     public bool SendControl(string json)
     {
         Sent.Enqueue(json);
-        Control?.Invoke(JsonSerializer.Deserialize<RemoteCommand>(json, new JsonSerializerOptions(JsonSerializerDefaults.Web))!);
+        Control?.Invoke(JsonSerializer.Deserialize<RemoteCommand>(json, Web)!);
         return true;
     }
 
