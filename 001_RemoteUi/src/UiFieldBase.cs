@@ -27,6 +27,8 @@ public abstract class UiFieldBase : UiControlBase
     {
         Font = Theme.Body;
         Cursor = Cursors.IBeam;
+        // Only the box is a tab stop, so Shift+Tab out of it never lands on the field and bounces back.
+        TabStop = false;
         Box.TextChanged += (_, _) => OnTextChanged(EventArgs.Empty);
         Box.KeyDown += (_, e) => OnBoxKeyDown(e);
         Box.KeyPress += (_, e) => OnBoxKeyPress(e);
@@ -107,6 +109,13 @@ public abstract class UiFieldBase : UiControlBase
     {
         Box.BackColor = FillColor;
         base.OnEnabledChanged(e);
+    }
+
+    /// <summary>Focus given to the field, by code or by the form, goes on to the box.</summary>
+    protected override void OnGotFocus(EventArgs e)
+    {
+        base.OnGotFocus(e);
+        Box.Focus();
     }
 
     /// <summary>A click on the padding puts the caret into the box.</summary>

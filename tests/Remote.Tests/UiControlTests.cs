@@ -154,6 +154,28 @@ public class UiButtonTests
 public class UiTextBoxTests
 {
     [Fact]
+    public void FocusGoesOnToTheBoxAndTabGoesFromBoxToBox()
+    {
+        UiThread.Run(form =>
+        {
+            var id = new UiIdInput();
+            var password = new UiTextBox { Top = 60 };
+            form.Controls.AddRange([id, password]);
+            id.Focus();
+            var box = id.Controls[0];
+            Assert.True(UiThread.Pump(() => box.Focused));
+            UiThread.Type(box, "42");
+            Assert.Equal("42", id.Text);
+
+            UiThread.Key(box, Keys.Tab);
+            Assert.True(password.Controls[0].Focused);
+            // What the form does for Shift+Tab: the field itself is no stop to bounce back from.
+            form.SelectNextControl(password.Controls[0], false, true, true, true);
+            Assert.True(UiThread.Pump(() => box.Focused));
+        });
+    }
+
+    [Fact]
     public void EyeRevealsThePasswordByClickAndByKeyboard()
     {
         UiThread.Run(form =>
