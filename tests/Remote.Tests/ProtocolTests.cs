@@ -35,13 +35,11 @@ public class ProtocolTests
     [Fact]
     public void SignallingRecordsTakeTheBrowsersShapes()
     {
-        var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
-
         Assert.Equal("""{"type":"offer","sdp":"v=0"}""",
-            JsonSerializer.Serialize(new SdpMessage("offer", "v=0"), web));
+            JsonSerializer.Serialize(new SdpMessage("offer", "v=0"), Wire.Web));
         Assert.Equal("""{"candidate":"candidate:1 1 udp 1 10.0.0.1 9 typ host","sdpMid":"0","sdpMLineIndex":0}""",
-            JsonSerializer.Serialize(new IceCandidateMessage("candidate:1 1 udp 1 10.0.0.1 9 typ host", "0", 0), web));
-        var back = JsonSerializer.Deserialize<IceCandidateMessage>("""{"candidate":"c","sdpMid":null,"sdpMLineIndex":1}""", web);
+            JsonSerializer.Serialize(new IceCandidateMessage("candidate:1 1 udp 1 10.0.0.1 9 typ host", "0", 0), Wire.Web));
+        var back = JsonSerializer.Deserialize<IceCandidateMessage>("""{"candidate":"c","sdpMid":null,"sdpMLineIndex":1}""", Wire.Web);
         Assert.Equal(new IceCandidateMessage("c", null, 1), back);
     }
 }

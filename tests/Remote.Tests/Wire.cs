@@ -15,7 +15,7 @@ internal sealed class Wire : ISyncTransport
     public Action<string>? FileText;
     public Action<byte[]>? FileBinary;
     public readonly ConcurrentQueue<string> Sent = new();
-    /// <summary>The web JSON the control channel carries.</summary>
+    /// <summary>The web JSON the control channel and signalling carry.</summary>
     public static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
 
     public bool SendControl(string json)
