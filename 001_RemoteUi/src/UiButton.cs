@@ -64,8 +64,8 @@ public class UiButton : UiControlBase, IButtonControl
     /// </summary>
     private readonly Tween _hover = new(120);
     /// <summary>
-    /// Cached font at 1.1 times the text size; it can hold the control's own Font as a fallback,
-    /// which Dispose must not free.
+    /// Cached font at 1.1 times the text size, created and freed by the button; it stays null while
+    /// no icon font can be made, and the control's own Font stands in uncached.
     /// </summary>
     private Font _iconFont;
 
@@ -257,14 +257,15 @@ public class UiButton : UiControlBase, IButtonControl
     private Font GetIconFont()
     {
         // Rebuilds the cached font only when the wanted size moves by more than 0.01 pt, e.g. a 9
-        // pt text font asks for 9.9 pt; a null from CreateIconFont falls back to the text font.
+        // pt text font asks for 9.9 pt; a null from CreateIconFont falls back to the text font,
+        // which is never cached, so the shared font is never disposed here.
         float wanted = Font.SizeInPoints * 1.1f;
         if (_iconFont == null || Math.Abs(_iconFont.SizeInPoints - wanted) > 0.01f)
         {
             _iconFont?.Dispose();
-            _iconFont = Theme.CreateIconFont(wanted) ?? Font;
+            _iconFont = Theme.CreateIconFont(wanted);
         }
-        return _iconFont;
+        return _iconFont ?? Font;
     }
 
     /// <summary>
@@ -603,8 +604,8 @@ public class UiButton : UiControlBase, IButtonControl
         {
             _timer?.Dispose();
             _timer = null;
-            // The icon font is freed only when it isn't the control's Font, which GetIconFont can
-            // store as its fallback.
+            // The icon font is freed only when it isn't the control's Font, which GetIconFont
+            // returns as its fallback without storing it.
             if (_iconFont != null && _iconFont != Font) _iconFont.Dispose();
             _iconFont = null;
         }

@@ -74,6 +74,15 @@ public class UiSpinner : UiControlBase
         UpdateTimer();
     }
 
+    /// <summary>
+    /// A control without a handle has nothing to repaint; OnHandleCreated starts the timer again.
+    /// </summary>
+    protected override void OnHandleDestroyed(EventArgs e)
+    {
+        _timer?.Stop();
+        base.OnHandleDestroyed(e);
+    }
+
     protected override void OnVisibleChanged(EventArgs e)
     {
         base.OnVisibleChanged(e);
