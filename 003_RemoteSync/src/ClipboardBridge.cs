@@ -290,15 +290,17 @@ public sealed class ClipboardBridge : IDisposable
         if (!_enabled || _disposed) return;
         var text = Normalize(received);
         if (text.Length == 0 || text == _lastText) return;
-        _lastText = text;
         try
         {
-            TryRead(() =>
+            // A clipboard still held after every retry counts as a failed write.
+            if (!TryRead(() =>
             {
                 // Text is kept with LF internally and converted back to CRLF for Windows.
                 WinFormsClipboard.SetText(text.Replace("\n", "\r\n"), WinFormsTextFormat.UnicodeText);
                 return true;
-            });
+            })) throw new ExternalException("Die Zwischenablage ist belegt.");
+            // Only written text counts as applied, so the same text sent again is retried.
+            _lastText = text;
             // Read after the write, so the notification caused by SetText is skipped.
             _ignoreSequence = ClipboardMonitor.SequenceNumber;
         }
@@ -434,11 +436,11 @@ public sealed class ClipboardBridge : IDisposable
                 list.AddRange(roots);
                 try
                 {
-                    TryRead(() =>
+                    if (!TryRead(() =>
                     {
                         WinFormsClipboard.SetFileDropList(list);
                         return true;
-                    });
+                    })) throw new ExternalException("Die Zwischenablage ist belegt.");
                     _ignoreSequence = ClipboardMonitor.SequenceNumber;
                     Report("Dateien des Partners liegen in der Zwischenablage – zum Übernehmen im Explorer einfügen.");
                 }

@@ -352,9 +352,10 @@ public sealed class FileTransferEndpoint : IDisposable
         lock (_gate)
         {
             // A repeated id replaces the earlier offer; beyond 8 offers the numerically smallest
-            // id is removed, and since ids are random that is not necessarily the oldest.
+            // id other than the new one is removed, and since ids are random that is not
+            // necessarily the oldest.
             _remote[m.Id] = offer;
-            while (_remote.Count > 8) _remote.Remove(_remote.Keys.Min());
+            while (_remote.Count > 8) _remote.Remove(_remote.Keys.Where((id) => id != m.Id).Min());
         }
         OfferReceived?.Invoke(offer);
     }

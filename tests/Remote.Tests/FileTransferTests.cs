@@ -125,6 +125,19 @@ public class FileTransferTests
 
     private static FileItem Item(string path, long size = 1) => new() { Path = path, Size = size };
 
+    [Fact]
+    public void ANinthOfferIsKeptEvenWithTheSmallestId()
+    {
+        var (_, b, toA, _) = Wire.Endpoints();
+        toA.FileText = null;
+        foreach (long id in new long[] { 20, 30, 40, 50, 60, 70, 80, 90, 10 })
+            b.OnText(JsonSerializer.Serialize(new FileMessage { Type = "list", Id = id, Items = [Item("a.txt")] },
+                FileTransferProtocol.Json));
+
+        b.OpenFile(10, 0).Dispose();
+        Assert.Throws<IOException>(() => b.OpenFile(20, 0));
+    }
+
     [Theory]
     [InlineData("")]
     [InlineData("/etc/passwd")]
