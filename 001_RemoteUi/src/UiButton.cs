@@ -604,9 +604,8 @@ public class UiButton : UiControlBase, IButtonControl
         {
             _timer?.Dispose();
             _timer = null;
-            // The icon font is freed only when it isn't the control's Font, which GetIconFont
-            // returns as its fallback without storing it.
-            if (_iconFont != null && _iconFont != Font) _iconFont.Dispose();
+            // GetIconFont stores only fonts it created, never the control's Font.
+            _iconFont?.Dispose();
             _iconFont = null;
         }
         base.Dispose(disposing);
