@@ -137,13 +137,9 @@ public class UiSpinner : UiControlBase
             g.DrawEllipse(track, r);
         if (tick < 0) return;
 
-        float rotationMs = 1000f;
-        long rotationTicks = (long)rotationMs;
         // One full turn per 1000 ms: a tick remainder of 250 gives 90°.
-        float spin = (tick % rotationTicks) / rotationMs * 360f;
-        float breathMs = 1600f;
-        long breathTicks = (long)breathMs;
-        float phase = (tick % breathTicks) / breathMs;
+        float spin = tick % 1000 / 1000f * 360f;
+        float phase = tick % 1600 / 1600f;
         const float min = 60f, max = 250f;
         // Cosine easing over 1600 ms: phase 0 gives 60°, phase 0.5 (800 ms) gives 250°, then it
         // shrinks back.
