@@ -93,14 +93,14 @@ public static class BrandLogo
         // width, so neighbouring shapes share exact pixel edges; e.g. s = 48 with (0.15, 0.33,
         // 0.52, 0.38) gives left 7, top round(15.84) = 16, right round(32.16) = 32, bottom
         // round(34.08) = 34, a 25×18 rectangle.
-        RectangleF R(float cc, float cd, float ce, float cf)
+        RectangleF R(float x, float y, float w, float h)
         {
-            if (!snap) return new RectangleF(ox + cc * s, oy + cd * s, ce * s, cf * s);
+            if (!snap) return new RectangleF(ox + x * s, oy + y * s, w * s, h * s);
             return new RectangleF(
-                ox + MathF.Round(cc * s),
-                oy + MathF.Round(cd * s),
-                MathF.Round((cc + ce) * s) - MathF.Round(cc * s),
-                MathF.Round((cd + cf) * s) - MathF.Round(cd * s));
+                ox + MathF.Round(x * s),
+                oy + MathF.Round(y * s),
+                MathF.Round((x + w) * s) - MathF.Round(x * s),
+                MathF.Round((y + h) * s) - MathF.Round(y * s));
         }
 
         // ---- tile ----
@@ -184,7 +184,7 @@ public static class BrandLogo
         }
 
         // ---- cyan broadcast arcs centered on the monitor's top-right corner ----
-        var arcc = new PointF(body.Right - (small ? 0 : s * 0.005f), body.Top + (small ? 0 : s * 0.005f));
+        var arcCenter = new PointF(body.Right - (small ? 0 : s * 0.005f), body.Top + (small ? 0 : s * 0.005f));
         // Small marks get one thicker arc at radius 0.21·s; larger marks get two arcs at 0.14·s
         // and 0.235·s, with a pen of at least 2 px. For s = 16: pen = max(1.5, 1.44) = 1.5 and
         // radius 3.36.
@@ -196,7 +196,7 @@ public static class BrandLogo
             // traces each arc from just right of straight up to just above the horizontal, in the
             // quadrant above and right of the corner.
             foreach (float r in radii)
-                g.DrawArc(pen, arcc.X - r, arcc.Y - r, 2 * r, 2 * r, -84f, 78f);
+                g.DrawArc(pen, arcCenter.X - r, arcCenter.Y - r, 2 * r, 2 * r, -84f, 78f);
         }
         // From 40 px a ringed dot marks the arcs' center; the white ring is stroked after the fill
         // so it sits on the dot's edge.
@@ -207,8 +207,8 @@ public static class BrandLogo
             using (var dotBrush = new SolidBrush(ArcColor))
             using (var ring = new Pen(Color.White, s * 0.022f))
             {
-                g.FillEllipse(dotBrush, arcc.X - dotR, arcc.Y - dotR, 2 * dotR, 2 * dotR);
-                g.DrawEllipse(ring, arcc.X - dotR, arcc.Y - dotR, 2 * dotR, 2 * dotR);
+                g.FillEllipse(dotBrush, arcCenter.X - dotR, arcCenter.Y - dotR, 2 * dotR, 2 * dotR);
+                g.DrawEllipse(ring, arcCenter.X - dotR, arcCenter.Y - dotR, 2 * dotR, 2 * dotR);
             }
         }
 

@@ -520,7 +520,7 @@ public class UiButton : UiControlBase, IButtonControl
             // radius 10 - 3 = 7, so the cue stays visible on the coloured fill.
             if (_style == UiButtonStyle.Primary || _style == UiButtonStyle.Danger)
             {
-                    Theme.DrawFocusRing(g, fillRect, r, gap);
+                Theme.DrawFocusRing(g, fillRect, r, gap);
                 // inner light separator + the focus ring keep it obvious on the solid fill
                 using (var inner = Theme.RoundedRect(RectangleF.Inflate(fillRect, -gap * 1.5f, -gap * 1.5f),
                        Math.Max(0, r - gap * 1.5f)))
@@ -535,8 +535,8 @@ public class UiButton : UiControlBase, IButtonControl
         var icon = IconSize();
         // Unlike GetPreferredSize, empty text gives an empty size here, so an icon-only button
         // centres the icon alone.
-        int gap2 = icon.IsEmpty || textSize.IsEmpty ? 0 : Px(8);
-        int total = textSize.Width + icon.Width + gap2;
+        int iconGap = icon.IsEmpty || textSize.IsEmpty ? 0 : Px(8);
+        int total = textSize.Width + icon.Width + iconGap;
         // Centres the icon-gap-text group, e.g. width 120 and total 84 give x = 18; a group wider
         // than the button gives a negative x and the text ends in an ellipsis.
         int x = (Width - total) / 2;
@@ -561,8 +561,8 @@ public class UiButton : UiControlBase, IButtonControl
         {
             // The text rectangle runs to the right edge instead of the measured width, so the
             // ellipsis appears only when the button is too narrow.
-            var tr = new Rectangle(x + icon.Width + gap2, 0,
-                Math.Max(0, Width - (x + icon.Width + gap2)), Height);
+            var tr = new Rectangle(x + icon.Width + iconGap, 0,
+                Math.Max(0, Width - (x + icon.Width + iconGap)), Height);
             var tf = TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine |
                      TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding;
             // HidePrefix still treats & as the access-key marker but hides its underline until

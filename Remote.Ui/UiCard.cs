@@ -191,15 +191,15 @@ public class UiCard : Panel
         using (var backdrop = new SolidBrush(Theme.EffectiveBackColor(Parent)))
             g.FillRectangle(backdrop, ClientRectangle);
 
-        var parent = CardBounds;
+        var body = CardBounds;
         // A card too small to have a body keeps only the backdrop.
-        if (parent.Width <= 0 || parent.Height <= 0) return;
+        if (body.Width <= 0 || body.Height <= 0) return;
         float radius = Theme.ScaleF(this, _cornerRadius);
         Theme.HighQuality(g);
         // The shadow is drawn before the body so the body fill covers its inner part.
-        if (_shadow) Theme.DrawShadow(g, parent, radius, ShadowMargin, 16);
-        using (var path = Theme.RoundedRect(new RectangleF(parent.X + 0.5f, parent.Y + 0.5f,
-                   parent.Width - 1f, parent.Height - 1f), radius))
+        if (_shadow) Theme.DrawShadow(g, body, radius, ShadowMargin, 16);
+        using (var path = Theme.RoundedRect(new RectangleF(body.X + 0.5f, body.Y + 0.5f,
+                   body.Width - 1f, body.Height - 1f), radius))
         {
             using (var fill = new SolidBrush(BackColor))
                 g.FillPath(fill, path);

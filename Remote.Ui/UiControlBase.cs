@@ -40,8 +40,8 @@ public abstract class UiControlBase : Control
             // Docked controls and children of flow and table panels are sized by their container
             // from the preferred size, so only free-standing ones get Size assigned; the parent is
             // asked to relayout in every case.
-            bool fill = Dock == DockStyle.None && Parent is not (FlowLayoutPanel or TableLayoutPanel);
-            if (fill) Size = preferred;
+            bool freeStanding = Dock == DockStyle.None && Parent is not (FlowLayoutPanel or TableLayoutPanel);
+            if (freeStanding) Size = preferred;
         }
         Parent?.PerformLayout(this, "PreferredSize");
         Invalidate();
