@@ -142,7 +142,7 @@ public sealed class ClipboardBridge : IDisposable
         // Treats the current clipboard as already seen: its notification is ignored and its text
         // becomes _lastText.
         _ignoreSequence = ClipboardMonitor.SequenceNumber;
-        _lastText = TryRead(() => WinFormsClipboard.ContainsText() ? Normalize(WinFormsClipboard.GetText()) : null);
+        _lastText = TryAccess(() => WinFormsClipboard.ContainsText() ? Normalize(WinFormsClipboard.GetText()) : null);
     }
 
     private void OnLocalChanged()
@@ -160,9 +160,9 @@ public sealed class ClipboardBridge : IDisposable
             // A file list takes precedence over text when both are on the clipboard.
             if (PeerSupportsFiles)
             {
-                if (TryRead(() => WinFormsClipboard.ContainsFileDropList()))
+                if (TryAccess(() => WinFormsClipboard.ContainsFileDropList()))
                 {
-                    var paths = TryRead<List<string>>(
+                    var paths = TryAccess<List<string>>(
                         () => WinFormsClipboard.GetFileDropList().Cast<string>().ToList());
                     if (paths is { Count: > 0 })
                     {
@@ -177,7 +177,7 @@ public sealed class ClipboardBridge : IDisposable
             Files.ClearOffers();
             if (!PeerSupportsText) return;
 
-            var text = TryRead(() => WinFormsClipboard.ContainsText()
+            var text = TryAccess(() => WinFormsClipboard.ContainsText()
                 ? Normalize(WinFormsClipboard.GetText()) : null);
             // Also stops text that just came from the partner from echoing back.
             if (string.IsNullOrEmpty(text) || text == _lastText) return;
@@ -275,11 +275,11 @@ public sealed class ClipboardBridge : IDisposable
     /// Retries a clipboard access held by another process: five tries with a 20 ms pause after each
     /// of the first four, then default instead of throwing.
     /// </summary>
-    private static T? TryRead<T>(Func<T> read)
+    private static T? TryAccess<T>(Func<T> access)
     {
         for (var attempt = 0; ; attempt++)
         {
-            try { return read(); }
+            try { return access(); }
             catch (ExternalException) when (attempt < 4) { Thread.Sleep(20); }
             catch (ExternalException) { return default; }
         }
@@ -293,7 +293,7 @@ public sealed class ClipboardBridge : IDisposable
         try
         {
             // A clipboard still held after every retry counts as a failed write.
-            if (!TryRead(() =>
+            if (!TryAccess(() =>
             {
                 // Text is kept with LF internally and converted back to CRLF for Windows.
                 WinFormsClipboard.SetText(text.Replace("\n", "\r\n"), WinFormsTextFormat.UnicodeText);
@@ -436,7 +436,7 @@ public sealed class ClipboardBridge : IDisposable
                 list.AddRange(roots);
                 try
                 {
-                    if (!TryRead(() =>
+                    if (!TryAccess(() =>
                     {
                         WinFormsClipboard.SetFileDropList(list);
                         return true;
