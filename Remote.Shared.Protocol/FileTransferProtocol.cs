@@ -11,9 +11,9 @@ public static class FileTransferProtocol
 {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
-    private const int MaxItems = 2000;
-    private const long MaxFileBytes = 2L * 1024 * 1024 * 1024;
-    private const long MaxTotalBytes = 16L * 1024 * 1024 * 1024;
+    public const int MaxItems = 2000;
+    public const long MaxFileBytes = 2L * 1024 * 1024 * 1024;
+    public const long MaxTotalBytes = 16L * 1024 * 1024 * 1024;
 
     /// <summary>
     /// An offer holds 1 to 2000 entries; every path is relative and '/'-separated, without an

@@ -124,15 +124,15 @@ public sealed class FileTransferEndpoint : IDisposable
         bool AddFile(FileInfo file, string relative)
         {
             // Directories count toward the 2000 entries as well as files.
-            if (items.Count >= 2000) { error = "zu viele Dateien."; return false; }
+            if (items.Count >= FileTransferProtocol.MaxItems) { error = "zu viele Dateien."; return false; }
             long size;
             try { size = file.Length; }
             catch (IOException) { return true; }     // vanished right as it is being enumerated - not an error
             // For example, a 3 GB file rejects the whole offer, and nine 2 GB files pass the
             // per-file check but overflow the 16 GB total on the ninth.
-            if (size > 2L * 1024 * 1024 * 1024) { error = $"'{file.Name}' ist größer als 2 GB."; return false; }
+            if (size > FileTransferProtocol.MaxFileBytes) { error = $"'{file.Name}' ist größer als 2 GB."; return false; }
             total += size;
-            if (total > 16L * 1024 * 1024 * 1024) { error = "die Dateien sind insgesamt zu groß."; return false; }
+            if (total > FileTransferProtocol.MaxTotalBytes) { error = "die Dateien sind insgesamt zu groß."; return false; }
             items.Add(new FileItem { Path = relative, Size = size, LastWriteUtcTicks = file.LastWriteTimeUtc.Ticks });
             absolute.Add(file.FullName);
             return true;
@@ -140,7 +140,7 @@ public sealed class FileTransferEndpoint : IDisposable
 
         bool AddDirectory(DirectoryInfo dir, string relative)
         {
-            if (items.Count >= 2000) { error = "zu viele Dateien."; return false; }
+            if (items.Count >= FileTransferProtocol.MaxItems) { error = "zu viele Dateien."; return false; }
             items.Add(new FileItem { Path = relative, IsDirectory = true, LastWriteUtcTicks = dir.LastWriteTimeUtc.Ticks });
             // The null placeholder keeps Paths aligned with Items.
             absolute.Add(null);
@@ -172,7 +172,7 @@ public sealed class FileTransferEndpoint : IDisposable
                 return (null, error);
         }
         if (items.Count == 0) return (null, "nichts zu übertragen.");
-        if (!FileTransferProtocol.TryValidateOffer(items, out string why)) return (null, why!);
+        if (!FileTransferProtocol.TryValidateOffer(items, out string why)) return (null, why);
         // ids are arbitrary within the session; uniqueness over the session is all that matters
         return (new LocalOffer(Random.Shared.NextInt64(1, long.MaxValue), items, absolute), "");
     }
@@ -209,10 +209,10 @@ public sealed class FileTransferEndpoint : IDisposable
             { state.Dispose(); SendMessage(new FileMessage { Type = "err", RequestId = m.RequestId, Message = "Zu viele gleichzeitige Übertragungen." }); return; }
         }
         // reading the file must not block the thread that delivers the peer's messages
-        FileItem mItem = offer!.Items[m.Index];
+        FileItem item = offer!.Items[m.Index];
         // The task is not awaited: SendFileAsync catches every exception itself and releases its
         // slot in its finally block.
-        Task.Run(() => SendFileAsync(m.RequestId, path, mItem.Size, state));
+        Task.Run(() => SendFileAsync(m.RequestId, path, item.Size, state));
     }
 
     // sending is throttled twice: by the peer's acknowledgements (at most 4 MiB may be unacknowledged) and by
